@@ -1,0 +1,11 @@
+namespace ElreVan
+{
+    using System;
+
+    public class ReceiverInfo
+    {
+        public Tuple<string, string> ID;
+
+        public int Version;
+    }
+}
