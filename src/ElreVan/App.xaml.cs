@@ -9,8 +9,6 @@ using System.Drawing;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Threading;
-using WindowsInput;
-using System.Windows.Interactivity;
 using System.Xml;
 using System.IO;
 

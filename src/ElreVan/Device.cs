@@ -40,6 +40,31 @@ namespace ElreVan
         }
     }
 
+    public class Device
+    {
+        public Device(string name)
+        {
+            Name = name;
+        }
+
+        public string Name { get; private set; }
+
+        public string DeviceID { get; set; }
+
+        public Window Owner { get; set; }
+    }
+
+    public class UltimatePresenter : Device
+    {
+        public UltimatePresenter(string name) : base(name)
+        {
+        }
+    }
+
+    public enum DeviceConnectedStatus : int
+    {
+    }
+
     public class Screencurect
     {
         public RECT curscrnrect;

@@ -235,6 +235,15 @@ namespace ElreVan
 
 
 
+    public interface IUSBDevice
+    {
+        void OnPlugIn(USBDeviceInfo info);
+
+        void OnPlugOut();
+    }
+
+    public delegate void USBManagerDelgate(USBDeviceInfo info);
+
     public class USBDeviceInfo : IComparable<USBDeviceInfo>, IEquatable<USBDeviceInfo>
 
     {

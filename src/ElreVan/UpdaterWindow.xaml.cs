@@ -30,6 +30,11 @@ using Microsoft.Win32;
 namespace ElreVan
 
 {
+    public enum UpdaterDownladResult
+    {
+        NA, Success, Failed, Cancel
+    }
+
     /// <summary>
 
     /// Interaction logic for UpdaterWindow.xaml
