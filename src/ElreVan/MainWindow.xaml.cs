@@ -69,15 +69,16 @@ namespace ElreVan
                 }
 
                 string version = e.Result.Trim();
-                string version_file = EnvironmentHelper.ElrevanAppDataPath() + "\\utmdngver.txt";
+                string folder = EnvironmentHelper.ElrevanAppDataPath();
+                string version_file = folder + "\\utmdngver.txt";
                 if (File.Exists(version_file) && File.ReadAllText(version_file) == version)
                 {
                     return;
                 }
 
-                Directory.CreateDirectory(EnvironmentHelper.ElrevanAppDataPath());
+                Directory.CreateDirectory(folder);
                 UpdaterDownladResult result = UpdaterWindow.DownloadFromZip(this, UltimateReceiver.FirmwareUri(),
-                    EnvironmentHelper.ElrevanAppDataPath() + "\\unicorn_dongle.bin");
+                    folder + "\\unicorn_dongle.bin");
                 if (result == UpdaterDownladResult.Success)
                 {
                     File.WriteAllText(version_file, version);
