@@ -247,37 +247,39 @@ namespace ElreVan
                // Expected shape:
                // <profile><loglevel>2</loglevel><exbkeyfunction>1</exbkeyfunction><testuri>0</testuri></profile>.
                // Each child holds one integer.
-               XmlReader reader = XmlReader.Create(EnvironmentHelper.ElrevanProfilePath() + "\\profile.xml");
-               reader.MoveToContent();
-               if (reader.Name == "profile")
+               using (XmlReader reader = XmlReader.Create(EnvironmentHelper.ElrevanProfilePath() + "\\profile.xml"))
                {
-                  reader.ReadStartElement();
                   reader.MoveToContent();
-                  // The loop ends when the reader reaches the closing profile tag.
-                  while (reader.Name != "profile")
+                  if (reader.Name == "profile")
                   {
-                     var name = reader.Name;
                      reader.ReadStartElement();
-                     switch (name)
+                     reader.MoveToContent();
+                     // The loop ends when the reader reaches the closing profile tag.
+                     while (reader.Name != "profile")
                      {
-                        case "loglevel":
-                           LogManager.Instance.SetLogLevel(reader.ReadContentAsInt());
-                           break;
-                        case "exbkeyfunction":
-                           // Any nonzero value turns the option on; 0 leaves it off.
-                           if (reader.ReadContentAsInt() == 0)
+                        var name = reader.Name;
+                        reader.ReadStartElement();
+                        switch (name)
+                        {
+                           case "loglevel":
+                              LogManager.Instance.SetLogLevel(reader.ReadContentAsInt());
                               break;
-                           ExBkeyFunction = true;
-                           break;
-                        case "testuri":
-                           if(reader.ReadContentAsInt() != 0)
-                              TestUri=true;
-                           break;
+                           case "exbkeyfunction":
+                              // Any nonzero value turns the option on; 0 leaves it off.
+                              if (reader.ReadContentAsInt() == 0)
+                                 break;
+                              ExBkeyFunction = true;
+                              break;
+                           case "testuri":
+                              if(reader.ReadContentAsInt() != 0)
+                                 TestUri=true;
+                              break;
+                        }
+                        reader.ReadEndElement();
+                        reader.MoveToContent();
                      }
                      reader.ReadEndElement();
-                     reader.MoveToContent();
                   }
-                  reader.ReadEndElement();
                }
             }
          }
@@ -340,7 +342,11 @@ namespace ElreVan
                Process proc = Process.GetCurrentProcess(); // 取得目前 process 資訊
                foreach (Process process in Process.GetProcessesByName(proc.ProcessName)) { // 取得同名的 process 列表
                   if (process.Id != proc.Id) { // 同名的 process id 不是目前執行的 id， kill 它
-                     process.Kill(); // process 可能已經結束或沒有權限，會產生exception
+                     try {
+                        process.Kill();
+                     } catch (Exception ex) { // process 可能已經結束或沒有權限，略過它
+                        LogManager.Instance.WriteLogLine(ex.Message, LogLevel.WARNING);
+                     }
                   }
                }
 
@@ -400,7 +406,9 @@ namespace ElreVan
                // with exit code 1.
                if (ktgpid !=0){
                   Console.WriteLine("the ktgpid is {0}", ktgpid);
-                  int hWnd =ktgpid;
+                  // ktgpid is a process id, not a window: the message goes to the running
+                  // instance's main window, found by its title.
+                  int hWnd = FindWindow(null, "ElreVan").ToInt32();
                   if (hWnd != 0) {
                      // SendMessage returns only after the receiver has handled the message, so
                      // freeing the buffer in finally comes after its use.

@@ -79,9 +79,17 @@ namespace ElreVan
 
         {
 
-            DeviceRemove();
+            // Device changes are handled on thread-pool threads; the lock keeps two scans from
+            // changing device_list at once.
+            lock (device_list)
 
-            DeviceAttach();
+            {
+
+                DeviceRemove();
+
+                DeviceAttach();
+
+            }
 
         }
 

@@ -350,6 +350,8 @@ namespace ElreVan
                                 reader.ReadEndElement();
                                 break;
                             default:
+                                // Whitespace and unknown elements are passed over.
+                                reader.Skip();
                                 break;
                         }
                     }

@@ -147,17 +147,33 @@ namespace ElreVan
 
                     update_window.result = UpdaterDownladResult.Success;
 
-                    using (ZipArchive archive = ZipFile.OpenRead(String.Format("{0}\\ElreVan.zip", Path.GetTempPath())))
+                    try
 
                     {
 
-                        if (archive.Entries.Count == 1)
+                        using (ZipArchive archive = ZipFile.OpenRead(String.Format("{0}\\ElreVan.zip", Path.GetTempPath())))
 
                         {
 
-                            archive.Entries[0].ExtractToFile(update_window.FileName, true);
+                            if (archive.Entries.Count == 1)
+
+                            {
+
+                                archive.Entries[0].ExtractToFile(update_window.FileName, true);
+
+                            }
 
                         }
+
+                    }
+
+                    catch (Exception ex)
+
+                    {
+
+                        LogManager.Instance.WriteLogLine(ex.Message, LogLevel.ERROR);
+
+                        update_window.result = UpdaterDownladResult.Failed;
 
                     }
 

@@ -1,4 +1,4 @@
-using System;
+using System.Diagnostics;
 
 namespace Melvebex
 {
@@ -10,11 +10,19 @@ namespace Melvebex
         public static UltimatePresenter Instance { get; } = new UltimatePresenter();
 
         /// <summary>
-        /// The handle of the running instance's main window, found by its title; 0 when there is none.
+        /// The process id of another running instance of this program; 0 when there is none.
         /// </summary>
         public int getpid()
         {
-            return ElreVan.App.FindWindow(null, "ElreVan").ToInt32();
+            Process current = Process.GetCurrentProcess();
+            foreach (Process process in Process.GetProcessesByName(current.ProcessName))
+            {
+                if (process.Id != current.Id)
+                {
+                    return process.Id;
+                }
+            }
+            return 0;
         }
     }
 }

@@ -182,8 +182,13 @@ namespace Calsatec.Magnification
 
         protected void RemoveMagnifier()
         {
-            // MagUninitialize is called only if MagInitialize succeeded, so the two calls stay
-            // paired.
+            // The control is destroyed before the API is uninitialized. MagUninitialize is called
+            // only if MagInitialize succeeded, so the two calls stay paired.
+            if (hwndMag != IntPtr.Zero)
+            {
+                NativeMethods.DestroyWindow(hwndMag);
+                hwndMag = IntPtr.Zero;
+            }
             if (initialized)
                 NativeMethods.MagUninitialize();
         }
@@ -192,7 +197,9 @@ namespace Calsatec.Magnification
         {
             // The timer is stopped before uninitializing so that no tick calls the magnifier API
             // afterwards. From the finalizer the timer is not disposed, because it is a managed
-            // object.
+            // object. A second call finds the timer gone and does nothing.
+            if (timer == null)
+                return;
             timer.Enabled = false;
             if (disposing)
             {
@@ -201,6 +208,7 @@ namespace Calsatec.Magnification
             timer = null;
 
             form.SizeChanged -= new System.Windows.SizeChangedEventHandler(Form_SizeChanged);
+            form.Closing -= new CancelEventHandler(Form_Closing);
             RemoveMagnifier();
         }
 
