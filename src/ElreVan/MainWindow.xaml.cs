@@ -27,7 +27,7 @@ namespace ElreVan
 
             USBManager usb_manager = ((App)Application.Current).USBManager;
             usb_manager.Register(new Tuple<int, int>(0x047D, 0x8036), typeof(UltimateReceiver));
-            usb_manager.DeviceChanged();
+            usb_manager.DeviceAttach();
         }
 
         private IntPtr WndProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)

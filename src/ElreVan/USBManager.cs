@@ -79,17 +79,9 @@ namespace ElreVan
 
         {
 
-            // Device changes are handled on thread-pool threads; the lock keeps two scans from
-            // changing device_list at once.
-            lock (device_list)
+            DeviceRemove();
 
-            {
-
-                DeviceRemove();
-
-                DeviceAttach();
-
-            }
+            DeviceAttach();
 
         }
 
@@ -99,25 +91,33 @@ namespace ElreVan
 
         {
 
-            foreach (USBDeviceInfo k in GetUSBDevices())
+            // Scans run on the UI thread at start and on thread-pool threads after device changes;
+            // the lock keeps two of them from changing device_list at once.
+            lock (device_list)
 
             {
 
-                Type type;
-
-                if (device_list.ContainsKey(k) == false && event_table.ContainsKey(k.ID))
+                foreach (USBDeviceInfo k in GetUSBDevices())
 
                 {
 
-                    if (event_table.TryGetValue(k.ID, out type) == true)
+                    Type type;
+
+                    if (device_list.ContainsKey(k) == false && event_table.ContainsKey(k.ID))
 
                     {
 
-                        object usb_dev = Activator.CreateInstance(type);
+                        if (event_table.TryGetValue(k.ID, out type) == true)
 
-                        device_list.Add(k, (usb_dev as IUSBDevice));
+                        {
 
-                        (usb_dev as IUSBDevice).OnPlugIn(k);
+                            object usb_dev = Activator.CreateInstance(type);
+
+                            device_list.Add(k, (usb_dev as IUSBDevice));
+
+                            (usb_dev as IUSBDevice).OnPlugIn(k);
+
+                        }
 
                     }
 
@@ -161,41 +161,47 @@ namespace ElreVan
 
         {
 
-            List<USBDeviceInfo> dev_list = GetUSBDevices();
-
-            List<USBDeviceInfo> removed = new List<USBDeviceInfo>();
-
-
-
-            foreach (USBDeviceInfo k in device_list.Keys)
+            lock (device_list)
 
             {
 
-                if (dev_list.Contains(k) == false)
+                List<USBDeviceInfo> dev_list = GetUSBDevices();
+
+                List<USBDeviceInfo> removed = new List<USBDeviceInfo>();
+
+
+
+                foreach (USBDeviceInfo k in device_list.Keys)
 
                 {
 
-                    removed.Add(k);
-
-                    if (device_list.TryGetValue(k, out IUSBDevice device) == true)
+                    if (dev_list.Contains(k) == false)
 
                     {
 
-                        device.OnPlugOut();
+                        removed.Add(k);
+
+                        if (device_list.TryGetValue(k, out IUSBDevice device) == true)
+
+                        {
+
+                            device.OnPlugOut();
+
+                        }
 
                     }
 
                 }
 
-            }
 
 
+                foreach (USBDeviceInfo k in removed)
 
-            foreach (USBDeviceInfo k in removed)
+                {
 
-            {
+                    device_list.Remove(k);
 
-                device_list.Remove(k);
+                }
 
             }
 
