@@ -66,7 +66,7 @@ namespace ElreVan
    public bool Dummy_flag { get; private set; }
 
       private System.Windows.Forms.NotifyIcon NotifyIcon;
-      private Mutex m;
+      private Mutex instance_mutex;
       public static bool bOnlyOneInstance;
 
       private App()
@@ -306,7 +306,7 @@ namespace ElreVan
           // This is an initially owned named mutex, so only the first process gets
           // bOnlyOneInstance true. It is kept in a field so the handle stays referenced while the
           // application runs.
-          m = new Mutex(true, "ElreVan", out bOnlyOneInstance);
+          instance_mutex = new Mutex(true, "ElreVan", out bOnlyOneInstance);
          this.USBManager = new USBManager();
 
          LoadProfile();

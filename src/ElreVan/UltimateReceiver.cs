@@ -96,7 +96,7 @@ namespace ElreVan
 
         {
 
-            USBManagerDelgate plug_in_l = delegate (USBDeviceInfo info)
+            USBManagerDelgate plug_out_l = delegate (USBDeviceInfo info)
 
             {
 
@@ -134,7 +134,7 @@ namespace ElreVan
             };
 
 
-            Application.Current.Dispatcher.InvokeAsync(() => { plug_in_l(this.usb_device_info); });
+            Application.Current.Dispatcher.InvokeAsync(() => { plug_out_l(this.usb_device_info); });
 
         }
 
