@@ -78,7 +78,7 @@ namespace ElreVan
       {
          string message = string.Format("An unhandled exception occurred: {0}", e.Exception.Message);
          LogManager.Instance.WriteLogLine(message, LogLevel.CRASH);
-         LogManager.Instance.WriteLogLine(e.Exception.StackTrace.ToString(), LogLevel.CRASH);
+         LogManager.Instance.WriteLogLine(e.Exception.StackTrace, LogLevel.CRASH);
          // Marking the exception handled keeps the application running instead of terminating.
          // Only exceptions on the UI dispatcher thread arrive here.
          e.Handled = true;
@@ -398,9 +398,8 @@ namespace ElreVan
             }
          } else {
             {
-               int ktgpid = 0;
                // notify original instance
-               ktgpid = Melvebex.UltimatePresenter.Instance.getpid();
+               int ktgpid = Melvebex.UltimatePresenter.Instance.getpid();
                Console.WriteLine("the ktgpid is {0}",ktgpid);
                // A zero pid skips the message and exits through the else branch. Both paths end
                // with exit code 1.
@@ -408,8 +407,8 @@ namespace ElreVan
                   Console.WriteLine("the ktgpid is {0}", ktgpid);
                   // ktgpid is a process id, not a window: the message goes to the running
                   // instance's main window, found by its title.
-                  int hWnd = FindWindow(null, "ElreVan").ToInt32();
-                  if (hWnd != 0) {
+                  IntPtr hWnd = FindWindow(null, "ElreVan");
+                  if (hWnd != IntPtr.Zero) {
                      // SendMessage returns only after the receiver has handled the message, so
                      // freeing the buffer in finally comes after its use.
                      IntPtr ptrCopyData = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(COPYDATASTRUCT)));
@@ -421,7 +420,7 @@ namespace ElreVan
                         cds.lpData = new IntPtr(0);
                         cds.cbData = 0;
                         Marshal.StructureToPtr(cds, ptrCopyData, true);
-                        SendMessage((IntPtr)hWnd, App.WM_COPYDATA, IntPtr.Zero, ptrCopyData);
+                        SendMessage(hWnd, App.WM_COPYDATA, IntPtr.Zero, ptrCopyData);
                      } finally {
                         Marshal.FreeHGlobal(ptrCopyData);
                      }

@@ -66,7 +66,6 @@ namespace ElreVan
             Source_image = GraphicUtility.LoadBitmap(this.filename_);
 
             this.pointer_size = SPOT_SIZE.MIDDLE;
-            this.filename_ = file_name;
             this.Name = file_name;
             ReadOnly = true;
         }
@@ -79,7 +78,6 @@ namespace ElreVan
             this.filename_ = file_name;
             Source_image = GraphicUtility.LoadBitmap(this.filename_);
 
-            this.filename_ = file_name;
             this.Name = file_name;
         }
 

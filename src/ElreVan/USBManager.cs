@@ -111,11 +111,11 @@ namespace ElreVan
 
                         {
 
-                            object usb_dev = Activator.CreateInstance(type);
+                            IUSBDevice usb_dev = Activator.CreateInstance(type) as IUSBDevice;
 
-                            device_list.Add(k, (usb_dev as IUSBDevice));
+                            device_list.Add(k, usb_dev);
 
-                            (usb_dev as IUSBDevice).OnPlugIn(k);
+                            usb_dev.OnPlugIn(k);
 
                         }
 

@@ -78,7 +78,6 @@ namespace ElreVan
                 bKey = B_KEY_FUNCTION.BKEY,
             };
 
-            var handle = FindWindow("ULTIMATEPRESENTER", null);
             Task.Run(() => { this.Eventloop(); });
 
             this.Config = default_config;
@@ -112,11 +111,7 @@ namespace ElreVan
 
                         {
 
-                            IntPtr ult_wnd = IntPtr.Zero;
-
-                            
-
-                            ult_wnd = FindWindow("ULTIMATEPRESENTER", null);
+                            IntPtr ult_wnd = FindWindow("ULTIMATEPRESENTER", null);
 
                             if(ult_wnd == IntPtr.Zero)
                             {
@@ -137,7 +132,7 @@ namespace ElreVan
                             {
 
                                 // 4660 is config setting
-                                cds.dwData = (IntPtr)((int)0x00001234);
+                                cds.dwData = (IntPtr)0x00001234;
 
 
 
@@ -373,7 +368,7 @@ namespace ElreVan
             if (wnd != IntPtr.Zero)
             {
                 COPYDATASTRUCT cds = new COPYDATASTRUCT();
-                cds.dwData = (IntPtr)(int)0x0004;
+                cds.dwData = (IntPtr)0x0004;
                 cds.cbData = 0;
                 cds.lpData = IntPtr.Zero;
                 IntPtr rnt = new IntPtr();
@@ -387,7 +382,7 @@ namespace ElreVan
             if (wnd != IntPtr.Zero)
             {
                 COPYDATASTRUCT cds = new COPYDATASTRUCT();
-                cds.dwData = (IntPtr)(int)0x0006;
+                cds.dwData = (IntPtr)0x0006;
                 cds.cbData = 0;
                 cds.lpData = IntPtr.Zero;
                 IntPtr rnt = new IntPtr();

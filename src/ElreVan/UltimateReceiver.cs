@@ -143,7 +143,7 @@ namespace ElreVan
             ObservableCollection<Device> array = new ObservableCollection<Device>();
 
 
-            UltimatePresenter presenter = new UltimatePresenter(String.Format("K75233"))
+            UltimatePresenter presenter = new UltimatePresenter("K75233")
             {
                 DeviceID = usb_device_info.PnpDeviceID,
                 Owner = Application.Current.MainWindow

@@ -203,8 +203,6 @@ namespace ElreVan
 
             update_window.ShowDialog();
 
-            filename = update_window.FileName;
-
             return update_window.result;
 
         }
